@@ -176,6 +176,7 @@ namespace CAPView_Management
                 TrayMenu.MenuItems.Add(Item++, new MenuItem(Language.Synchronize_Clock, new EventHandler(this.OnSynchronizeClock)));
                 TrayMenu.MenuItems.Add(Item++, new MenuItem(Language.Menu_Troubleshooting, new EventHandler(this.OnTroubleshooting)));
                 TrayMenu.MenuItems.Add(Item++, new MenuItem(Language.About, new EventHandler(this.OnAboutBox)));
+                TrayMenu.MenuItems.Add(Item++, new MenuItem(Language.Exit, new EventHandler(this.OnExit)));
                 // These items stay disabled until OnTimerTick sees at least one device.
                 TrayMenu.MenuItems[0].Enabled = false;
                 TrayMenu.MenuItems[1].Enabled = false;
@@ -297,7 +298,7 @@ namespace CAPView_Management
                 {
                     // A backslash is appended below, so the root must not already end in one. A
                     // null or empty drive skips the scan, but the device is still added.
-                    string LogicalDrive = Utility.StripTrailingSlash(Device.LogicalDrive);
+                    string LogicalDrive = CIUtility.StripTrailingSlash(Device.LogicalDrive);
                     if (LogicalDrive != null && LogicalDrive.Length > 0)
                     {
                         string Filename = LogicalDrive + "\\Software\\Writing.xml";
@@ -593,7 +594,7 @@ namespace CAPView_Management
             try
             {
                 CultureInfo Info = CultureInfo.CurrentCulture;
-                string Directory = Utility.StripTrailingSlash(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+                string Directory = CIUtility.StripTrailingSlash(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
                 string Filename = Customized.FAQFilename;
                 string FAQFile;
 
@@ -1025,7 +1026,7 @@ namespace CAPView_Management
         /// <param name="Error"></param>
         public static void LogError(Exception Error)
         {
-            string AppDataFolder = Utility.StripTrailingSlash(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData));
+            string AppDataFolder = CIUtility.StripTrailingSlash(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData));
             string LogFile = AppDataFolder + "\\CAP-View.log";
             bool Append = true;
             try

@@ -369,7 +369,9 @@ namespace CAPViewInterface
                 foreach (string drive in Environment.GetLogicalDrives())
                 {
                     // Keeps only the "X:" part of a root such as "C:\", which is the DeviceID form
-                    // Win32_LogicalDisk uses.
+                    // Win32_LogicalDisk uses; a shorter root such as "/" has no such part.
+                    if (drive.Length < 2)
+                        continue;
                     string DriveTemplate = "" + drive[0] + drive[1];
                     string PNPDeviceID = pnpSearch.GetPNPDeviceID(DriveTemplate);
                     if (PNPDeviceID != null)
