@@ -153,7 +153,7 @@ namespace CAPViewInterface
 		/// Reads a single int registry property of a device. Only ERROR_INVALID_DATA yields
 		/// defaultValue; every other failure throws.
 		/// </summary>
-		private static int GetProperty(IntPtr _deviceInfoSet, Native.SP_DEVINFO_DATA devData, int property, int defaultValue)
+		internal static int GetProperty(IntPtr _deviceInfoSet, Native.SP_DEVINFO_DATA devData, int property, int defaultValue)
 		{
 			if(devData == null)
 			{

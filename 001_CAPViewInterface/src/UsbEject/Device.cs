@@ -32,7 +32,7 @@ namespace UsbEject
 
 		public DeviceCapabilities Capabilities
 		{
-			get { return (DeviceCapabilities)GetIntProperty(Native.SPDRP_CAPABILITIES); }
+			get { return (DeviceCapabilities)CAPViewInterface.CAPViewDevice.GetProperty(_deviceClass.DeviceInfoSet, _deviceInfoData, Native.SPDRP_CAPABILITIES, 0); }
 		}
 
 		/// <summary>The parent node, or null at the top of the tree.</summary>
@@ -91,12 +91,12 @@ namespace UsbEject
 
 		private string GetStringProperty(int property)
 		{
-			byte[] buffer = new byte[1024];
-			IntPtr native = Marshal.AllocHGlobal(buffer.Length);
+			const int size = 1024;
+			IntPtr native = Marshal.AllocHGlobal(size);
 			try
 			{
 				int type, required;
-				if(!Native.SetupDiGetDeviceRegistryProperty(_deviceClass.DeviceInfoSet, _deviceInfoData, property, out type, native, buffer.Length, out required))
+				if(!Native.SetupDiGetDeviceRegistryProperty(_deviceClass.DeviceInfoSet, _deviceInfoData, property, out type, native, size, out required))
 				{
 					int error = Marshal.GetLastWin32Error();
 					if(error != Native.ERROR_INVALID_DATA)
@@ -106,29 +106,6 @@ namespace UsbEject
 					return null;
 				}
 				return Marshal.PtrToStringUni(native);
-			}
-			finally
-			{
-				Marshal.FreeHGlobal(native);
-			}
-		}
-
-		private int GetIntProperty(int property)
-		{
-			IntPtr native = Marshal.AllocHGlobal(sizeof(int));
-			try
-			{
-				int type, required;
-				if(!Native.SetupDiGetDeviceRegistryProperty(_deviceClass.DeviceInfoSet, _deviceInfoData, property, out type, native, sizeof(int), out required))
-				{
-					int error = Marshal.GetLastWin32Error();
-					if(error != Native.ERROR_INVALID_DATA)
-					{
-						throw new Win32Exception(error);
-					}
-					return 0;
-				}
-				return Marshal.ReadInt32(native);
 			}
 			finally
 			{
