@@ -391,7 +391,7 @@ namespace System.Management
 
 		internal static IEnumerable<string> Associations(string className, Disk d)
 		{
-			if (className == "Win32_DiskDrive" || (className == "Win32_LogicalDisk"))
+			if (className == "Win32_DiskDrive" || className == "Win32_LogicalDisk")
 				return new[] { "Win32_DiskPartition" };
 			if (className == "Win32_DiskPartition")
 				return d.Drive != null ? new[] { "Win32_DiskDrive", "Win32_LogicalDisk" } : new[] { "Win32_DiskDrive" };
