@@ -47,7 +47,7 @@ namespace Tests
                 Assert.Equal(UsbEject.Native.VetoToMessage(UsbEject.Native.PNP_VETO_TYPE.OutstandingOpen, @"STORAGE\REMOVABLEMEDIA\3E1900061AA4&0&RM"), Veto.Message);
                 Assert.Contains("busy", StandInMachine.Table);
 
-                File.WriteAllText("attached-disks.txt", "");
+                StandInMachine.Table = "";
                 Assert.Equal("Unable to locate device instance handle.", Assert.Throws<Exception>(() => Device.Eject(false)).Message);
             }
         }
@@ -173,7 +173,7 @@ namespace Tests
                 Assert.Throws<Exception>(() => Device.OpenChannel());
 
                 Assert.Null(Device.LogicalDrive);
-                File.WriteAllText("attached-disks.txt", File.ReadAllText("attached-disks.txt").Replace("-\t", "E:\t"));
+                StandInMachine.Table = StandInMachine.Table.Replace("-\t", "E:\t");
                 Device.RefreshDrive();
                 Assert.Equal("E:", Device.LogicalDrive);
             }

@@ -62,7 +62,7 @@ namespace Tests
                 Assert.Equal("E:", ((XmlElement)Present.FirstChild).GetAttribute("LogicalDrive"));
                 Assert.Equal("true", ((XmlElement)Present.FirstChild).GetAttribute("LogicalReady"));
 
-                File.WriteAllText("attached-disks.txt", "F:\t" + @"USBSTOR\DISK&VEN_OTHER&PROD_STICK&REV_1\1&0" + "\tOther USB Device\n");
+                StandInMachine.Table = "F:\t" + @"USBSTOR\DISK&VEN_OTHER&PROD_STICK&REV_1\1&0" + "\tOther USB Device\n";
                 StandInMachine.WaitUntil(() => r.Saw("removed"));
                 Assert.False(r.Device.IsReady);
                 Assert.Empty(Monitoring.EnumeratePresentDevicesToXml(Doc).ChildNodes);
@@ -82,7 +82,7 @@ namespace Tests
                 StandInMachine.WaitUntil(() => r.Saw("stalled"));
                 Assert.False(r.Device.IsReady);
 
-                File.WriteAllText("attached-disks.txt", File.ReadAllText("attached-disks.txt").Replace("-\t", "E:\t"));
+                StandInMachine.Table = StandInMachine.Table.Replace("-\t", "E:\t");
                 StandInMachine.WaitUntil(() => r.Saw("inserted E:"));
                 Assert.Equal(new[] { "detected", "stalled", "inserted E:" }, r.Events);
             }
@@ -107,7 +107,7 @@ namespace Tests
                 // The drive G:\ holds the older folder layout, Ralvonia\Config.xml.
                 Directory.CreateDirectory(@"G:\/Ralvonia");
                 File.WriteAllText(@"G:\/Ralvonia\Config.xml", "<Config/>");
-                File.WriteAllText("attached-disks.txt", "");
+                StandInMachine.Table = "";
                 Machine.AddDisk("-", StandInMachine.CameraPNP.Replace("3E19", "4E19"), StandInMachine.CameraModel);
                 StandInMachine.WaitUntil(() => r.Saw("inserted G:"));
             }

@@ -31,12 +31,21 @@ namespace Tests
 
         public void AddDisk(string Drive, string PNPDeviceID, string Model, string Extra = "")
         {
-            File.AppendAllText("attached-disks.txt", Drive + "\t" + PNPDeviceID + "\t" + Model + Extra + "\n");
+            Table += Drive + "\t" + PNPDeviceID + "\t" + Model + Extra + "\n";
         }
 
+        /// <summary>The disk table; it is replaced at once, as the stand-ins read it from other threads.</summary>
         public static string Table
         {
             get { return File.Exists("attached-disks.txt") ? File.ReadAllText("attached-disks.txt") : ""; }
+            set
+            {
+                File.WriteAllText("attached-disks.new", value);
+                if (File.Exists("attached-disks.txt"))
+                    File.Replace("attached-disks.new", "attached-disks.txt", null);
+                else
+                    File.Move("attached-disks.new", "attached-disks.txt");
+            }
         }
 
         public static void WaitUntil(Func<bool> Condition, int Milliseconds = 10000)

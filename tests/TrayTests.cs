@@ -203,11 +203,11 @@ namespace Tests
                 Assert.Equal("No camera is connected.", t.LastBalloon);
 
                 t.PlugCamera();
-                File.WriteAllText("attached-disks.txt", StandInMachine.Table.Replace("\n", "\tbusy\n"));
+                StandInMachine.Table = StandInMachine.Table.Replace("\n", "\tbusy\n");
                 t.Click("OnSafelyRemove");
                 Assert.Equal("The camera could not be removed: " + UsbEject.Native.VetoToMessage(UsbEject.Native.PNP_VETO_TYPE.OutstandingOpen, @"STORAGE\REMOVABLEMEDIA\3E1900061AA4&0&RM"), t.LastBalloon);
 
-                File.WriteAllText("attached-disks.txt", StandInMachine.Table.Replace("\tbusy", ""));
+                StandInMachine.Table = StandInMachine.Table.Replace("\tbusy", "");
                 t.Click("OnSafelyRemove");
                 Assert.Equal("The camera can now be unplugged safely.", t.LastBalloon);
                 Assert.Equal("", StandInMachine.Table);

@@ -5,6 +5,7 @@
 // E:\Bullard\Command.xml), logs them to E:.log, and writes each command's reply into sector 30
 // of its raw volume, the file E:.raw.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -44,20 +45,34 @@ namespace CameraStandIn
 			Directory.CreateDirectory(drive + @"\Software");
 			using (FileStream raw = new FileStream(drive + ".raw", FileMode.Create))
 				raw.SetLength(64 * 512);
-			File.AppendAllText(Table, drive + "\t" + @"USBSTOR\DISK&VEN_K&A&PROD_CAP-VIEW&REV_0316\" + serial + "&0\t" + Model + "\n");
+			WriteTable(ReadTable().Concat(new[] { drive + "\t" + @"USBSTOR\DISK&VEN_K&A&PROD_CAP-VIEW&REV_0316\" + serial + "&0\t" + Model }));
 		}
 
 		public static void Unplug(string drive)
 		{
+			WriteTable(ReadTable().Where(l => !l.StartsWith(drive + "\t")));
+		}
+
+		static string[] ReadTable()
+		{
+			return File.Exists(Table) ? File.ReadAllLines(Table) : new string[0];
+		}
+
+		/// <summary>Replaces the table at once, so that no reader sees it half written.</summary>
+		static void WriteTable(IEnumerable<string> lines)
+		{
+			File.WriteAllLines(Table + ".camera", lines);
 			if (File.Exists(Table))
-				File.WriteAllLines(Table, File.ReadAllLines(Table).Where(l => !l.StartsWith(drive + "\t")).ToArray());
+				File.Replace(Table + ".camera", Table, null);
+			else
+				File.Move(Table + ".camera", Table);
 		}
 
 		static bool Attached(string drive)
 		{
 			try
 			{
-				return File.Exists(Table) && File.ReadAllLines(Table).Any(l => l.StartsWith(drive + "\t"));
+				return ReadTable().Any(l => l.StartsWith(drive + "\t"));
 			}
 			catch (IOException)
 			{

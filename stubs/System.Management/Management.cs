@@ -327,12 +327,20 @@ namespace System.Management
 		internal static List<Disk> ReadTable()
 		{
 			List<Disk> disks = new List<Disk>();
-			if (!File.Exists(TableFile))
+			string text;
+			try
+			{
+				using (StreamReader reader = new StreamReader(new FileStream(TableFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+					text = reader.ReadToEnd();
+			}
+			catch (FileNotFoundException)
+			{
 				return disks;
-			string[] lines = File.ReadAllLines(TableFile);
+			}
+			string[] lines = text.Split('\n');
 			for (int i = 0; i < lines.Length; i++)
 			{
-				string[] fields = lines[i].Split('\t');
+				string[] fields = lines[i].TrimEnd('\r').Split('\t');
 				if (fields.Length < 3)
 					continue;
 				disks.Add(new Disk { Number = i + 1, Drive = fields[0] == "-" ? null : fields[0], PNPDeviceID = fields[1], Model = fields[2] });
