@@ -83,11 +83,7 @@ namespace UsbEject
 		[Flags]
 		public enum ErrorModes : uint
 		{
-			SYSTEM_DEFAULT = 0x0000,
 			SEM_FAILCRITICALERRORS = 0x0001,
-			SEM_NOGPFAULTERRORBOX = 0x0002,
-			SEM_NOALIGNMENTFAULTEXCEPT = 0x0004,
-			SEM_NOOPENFILEERRORBOX = 0x8000,
 		}
 
 		/// <summary>Says in one sentence what refused the removal.</summary>
@@ -164,7 +160,6 @@ namespace UsbEject
 	/// <summary>A configuration manager (CM_) call returned something other than CR_SUCCESS.</summary>
 	public class CMException : Exception
 	{
-		public const int CR_NO_SUCH_DEVNODE = 0x0D;
 		public const int CR_REMOVE_VETOED = 0x17;
 
 		public readonly int Code;
