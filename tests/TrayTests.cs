@@ -21,15 +21,9 @@ namespace Tests
         {
             public readonly StandInMachine Machine = new StandInMachine();
             public readonly MainForm Form = new MainForm();
-            private readonly List<USBInterface> Monitors = new List<USBInterface>();
 
-            /// <summary>
-            /// Mono raises Load again whenever the form's handle is made anew (ShowInTaskbar), so
-            /// every monitor that OnLoad starts is kept, to be stopped at the end.
-            /// </summary>
             public Tray()
             {
-                Form.Load += delegate { Monitors.Add(Get<USBInterface>("Monitoring")); };
                 Form.Show();
             }
 
@@ -116,8 +110,7 @@ namespace Tests
                 Get<NotifyIcon>("NotifyIcon").Visible = false;
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                     f.Dispose();
-                foreach (USBInterface m in Monitors)
-                    m.Stop();
+                Get<USBInterface>("Monitoring").Stop();
                 Machine.Dispose();
             }
         }
@@ -226,9 +219,10 @@ namespace Tests
                     MouseEventArgs LeftClick = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
                     t.Call("OnMouseClick", t.Form, LeftClick);
                     Assert.True(t.Form.Visible);
-                    Assert.StartsWith("CAP-View Management Center needs the Xvid codec to play the camera's videos, and it is not installed.\n\nClick", Message.Text);
+                    Assert.StartsWith("CAP-View Management Center needs the Xvid codec to\nplay the camera's videos, and it is not installed.\n\nClick", Message.Text);
                     t.Click("btnCancel_Click");
                     Assert.False(t.Form.Visible);
+                    Assert.Equal(8, t.Menu.Count);
 
                     Microsoft.Win32.Registry.SetValue(Drivers32, "vidc.XVID", "other.dll");
                     File.WriteAllText(@"\xvidvfw.dll", "");
@@ -248,7 +242,7 @@ namespace Tests
 
                     File.Delete(@"\xvidvfw.dll");
                     t.Click("OnBalloonClicked");
-                    Assert.StartsWith("The Xvid codec is registered, but its file is missing.", Message.Text);
+                    Assert.StartsWith("The Xvid codec is registered, but its file\nis missing.", Message.Text);
                     string Installer = Path.GetDirectoryName(typeof(MainForm).Assembly.Location) + @"\Xvid-1.2.2-07062009.exe";
                     Assert.Equal("Installation error: The installer could not be found:  " + Installer + "\n\nReinstall CAP-View Management Center to restore it.",
                         Tray.AnswerMessageBox(() => t.Click("btnProceed_Click")));
@@ -298,6 +292,7 @@ namespace Tests
                 Form About = Application.OpenForms.Cast<Form>().Single(f => f is AboutBox);
                 Assert.Equal(new[] { "CAP-View Management Center", "Version 1.0.0.0", "Copyright © K&A" },
                     About.Controls.OfType<Label>().Select(l => l.Text));
+                Assert.DoesNotContain(About.Controls.OfType<Label>(), l => l.UseMnemonic);
 
                 Assert.Equal(": The troubleshooting document could not be opened.", Tray.AnswerMessageBox(() => t.Menu[5].PerformClick()));
             }

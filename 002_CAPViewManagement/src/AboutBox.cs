@@ -37,6 +37,8 @@ namespace CAPView_Management
             {
                 l.Location = new Point(12, Top);
                 l.Size = new Size(296, 20);
+                // The copyright's "K&A" is shown as it is, not as a mnemonic.
+                l.UseMnemonic = false;
                 this.Controls.Add(l);
                 Top += 24;
             }

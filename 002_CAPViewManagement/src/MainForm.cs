@@ -160,6 +160,8 @@ namespace CAPView_Management
         /// <param name="e"></param>
         private void OnLoad(object sender, EventArgs e)
         {
+            // Mono raises Load again whenever the handle is made anew; the menu and monitor are set up once.
+            this.Load -= new EventHandler(this.OnLoad);
             try
             {
                 // Hide the window immediately upon load (otherwise it will popup briefly)
