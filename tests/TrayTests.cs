@@ -246,9 +246,17 @@ namespace Tests
                     string Installer = Path.GetDirectoryName(typeof(MainForm).Assembly.Location) + @"\Xvid-1.2.2-07062009.exe";
                     Assert.Equal("Installation error: The installer could not be found:  " + Installer + "\n\nReinstall CAP-View Management Center to restore it.",
                         Tray.AnswerMessageBox(() => t.Click("btnProceed_Click")));
+
+                    // The installer stand-in, where the program looks, writes the codec's file.
+                    File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "Xvid-1.2.2-07062009.exe"), Installer);
+                    t.Click("OnBalloonClicked");
+                    t.Click("btnProceed_Click");
+                    Assert.False(t.Form.Visible);
+                    StandInMachine.WaitUntil(() => File.Exists(@"\xvidvfw.dll"));
                 }
                 finally
                 {
+                    File.Delete(Path.GetDirectoryName(typeof(MainForm).Assembly.Location) + @"\Xvid-1.2.2-07062009.exe");
                     using (Microsoft.Win32.RegistryKey Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Drivers32", true))
                         Key.DeleteValue("vidc.XVID", false);
                 }
