@@ -211,6 +211,8 @@ namespace Tests
         public void CodecCheckAndItsDialog()
         {
             const string Drivers32 = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Drivers32";
+            string ProgramFolder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+            string Installer = ProgramFolder + @"\Xvid-1.2.2-07062009.exe";
             using (Tray t = new Tray())
             {
                 try
@@ -243,12 +245,11 @@ namespace Tests
                     File.Delete(@"\xvidvfw.dll");
                     t.Click("OnBalloonClicked");
                     Assert.StartsWith("The Xvid codec is registered, but its file\nis missing.", Message.Text);
-                    string Installer = Path.GetDirectoryName(typeof(MainForm).Assembly.Location) + @"\Xvid-1.2.2-07062009.exe";
                     Assert.Equal("Installation error: The installer could not be found:  " + Installer + "\n\nReinstall CAP-View Management Center to restore it.",
                         Tray.AnswerMessageBox(() => t.Click("btnProceed_Click")));
 
                     // The installer stand-in, where the program looks, writes the codec's file.
-                    File.Copy(Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "Xvid-1.2.2-07062009.exe"), Installer);
+                    File.Copy(Path.Combine(ProgramFolder, "Xvid-1.2.2-07062009.exe"), Installer);
                     t.Click("OnBalloonClicked");
                     t.Click("btnProceed_Click");
                     Assert.False(t.Form.Visible);
@@ -256,7 +257,7 @@ namespace Tests
                 }
                 finally
                 {
-                    File.Delete(Path.GetDirectoryName(typeof(MainForm).Assembly.Location) + @"\Xvid-1.2.2-07062009.exe");
+                    File.Delete(Installer);
                     using (Microsoft.Win32.RegistryKey Key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Drivers32", true))
                         Key.DeleteValue("vidc.XVID", false);
                 }
