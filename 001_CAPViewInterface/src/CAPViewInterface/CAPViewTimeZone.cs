@@ -74,11 +74,10 @@ namespace CAPViewInterface
 
 			if(DaylightSavingsTimeValid)
 			{
-				// Biases are whole hours by integer division, so -18000 s shows as -5 and a
-				// half-hour zone loses its fraction.
-				return StandardAbrr + "/" + DaylightAbbr + " (" + StandardBias/3600 + "/" + DaylightBias/3600 + ")";
+				// Biases are shown in hours, so -18000 s shows as -5 and +19800 s as 5.5.
+				return StandardAbrr + "/" + DaylightAbbr + " (" + StandardBias/3600.0 + "/" + DaylightBias/3600.0 + ")";
 			}
-			return StandardAbrr + " (" + StandardBias/3600 + ")";
+			return StandardAbrr + " (" + StandardBias/3600.0 + ")";
 		}
 
 		public override string ToString()
