@@ -82,13 +82,13 @@ namespace CAPViewInterface
 				}
 
 				// No space was found within the line, so the word is kept whole and the break
-				// moves to the next space after it.
+				// moves to the next space or kept newline after it.
 				if(EndIndex == End)
 				{	//Infinite loop without a two-step solution.
-					EndIndex = End+MaxLine+1; //Proceed to the end of the current word.
+					EndIndex = End+MaxLine; //Proceed to the end of the current word.
 					for( ; EndIndex < ToWordwrap.Length ; EndIndex++)
 					{
-						if(ToWordwrap[EndIndex] == ' ')
+						if(ToWordwrap[EndIndex] == ' ' || EndIndex == NextEndIndex)
 						{
 							break;
 						}
@@ -102,8 +102,13 @@ namespace CAPViewInterface
 
 				sb.Append(ToWordwrap.Substring(End, EndIndex-End));
 				sb.Append('\n');
-				// The break character is a space, so skipping it drops it from the output.
+				// The break character, a space or a kept newline, is skipped; the newline appended
+				// above stands in its place.
 				End = EndIndex+1; //Skip the space.
+				if(EndIndex == NextEndIndex)
+				{
+					NextEndIndex = ToWordwrap.IndexOf('\n', End);
+				}
 			}
 
 			return sb.ToString();
