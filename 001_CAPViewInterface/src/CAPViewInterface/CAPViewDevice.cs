@@ -239,6 +239,7 @@ namespace CAPViewInterface
 						int ErrorNumber = Marshal.GetLastWin32Error();
 						if(ErrorNumber != Native.ERROR_INSUFFICIENT_BUFFER)
 						{
+							Marshal.FreeHGlobal(buffer);
 							throw new Win32Exception(ErrorNumber);
 						}
 					}
@@ -265,6 +266,9 @@ namespace CAPViewInterface
 					uint CopiedSize = _requiredSize;
 					if(!Native.SetupDiGetDeviceInterfaceDetail(hDevInfo, ref iface, Detailbuffer, _requiredSize, ref CopiedSize, buffer))
 					{
+						// GetLastWin32Error keeps the call's error across the frees.
+						Marshal.FreeHGlobal(buffer);
+						Marshal.FreeHGlobal(Detailbuffer);
 						throw new Win32Exception(Marshal.GetLastWin32Error());
 					}
 
@@ -375,6 +379,10 @@ namespace CAPViewInterface
 
 							DeviceMsg = "<Ralvonia-Scene-Catcher-Message GUID=\"D28B44ED-62C2-4E79-8C84-EC54A5C46D07\">\n" + 
 							Message + "</Ralvonia-Scene-Catcher-Message>\n";
+							if(DeviceMsg.Length > 508)
+							{
+								throw new ArgumentException("Message exceeds maximum length: \n" + Message.Substring(0, Math.Min(Message.Length, 40)) + "...");
+							}
 
 							if(!Directory.Exists(LogicalDriveSoftware))
 							{
