@@ -104,7 +104,7 @@ namespace CAPViewInterface
 				sb.Append('\n');
 				// The break character, a space or a kept newline, is skipped; the newline appended
 				// above stands in its place.
-				End = EndIndex+1; //Skip the space.
+				End = EndIndex+1; //Skip the space or newline.
 				if(EndIndex == NextEndIndex)
 				{
 					NextEndIndex = ToWordwrap.IndexOf('\n', End);
