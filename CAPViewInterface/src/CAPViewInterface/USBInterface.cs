@@ -573,7 +573,7 @@ namespace CAPViewInterface
 		/// </summary>
 		private void OnDiskEvent(object sender, EventArrivedEventArgs e)
         {
-            using (Section sStop = new Section(CPUDiskEvent))
+            using (Section sDiskEvent = new Section(CPUDiskEvent))
             {
                 try
                 {
@@ -840,9 +840,9 @@ namespace CAPViewInterface
                 try
                 {
                     DirectoryInfo di = new DirectoryInfo(current + ":\\");
-                    DirectoryInfo[] directoryInfoArr = di.GetDirectories();
+                    DirectoryInfo[] directories = di.GetDirectories();
 
-                    foreach (DirectoryInfo directoryInfo in directoryInfoArr)
+                    foreach (DirectoryInfo directoryInfo in directories)
                     {
                         if (directoryInfo.Name == "Software")
                         {
@@ -919,7 +919,7 @@ namespace CAPViewInterface
 
         #endregion
 
-        #region Stuff
+        #region PNP Search
 
         public class PNPSearch
         {
@@ -934,20 +934,20 @@ namespace CAPViewInterface
                     if (Drive.Contains("\\") && Drive.Length >= 3)
                         Drive = "" + Drive[0] + Drive[1];
 
-                    ManagementObject partitions =
+                    ManagementObject logicalDisk =
                     new ManagementObject("Win32_LogicalDisk.DeviceID='" + Drive + "'");
-                    ManagementObjectCollection collection1 = partitions.GetRelated("Win32_DiskPartition");
+                    ManagementObjectCollection partitions = logicalDisk.GetRelated("Win32_DiskPartition");
 
-                    foreach (ManagementObject  obj2 in collection1)
+                    foreach (ManagementObject  partition in partitions)
                     {
-                        ManagementObjectCollection collection2 = obj2.GetRelated("Win32_DiskDrive");
+                        ManagementObjectCollection drives = partition.GetRelated("Win32_DiskDrive");
 
-                        foreach (ManagementObject obj3 in collection2)
+                        foreach (ManagementObject drive in drives)
                         {
-                            foreach (ManagementObject obj4 in DiskDrives)
+                            foreach (ManagementObject diskDrive in DiskDrives)
                             {
-                                if (obj4["DeviceID"].ToString() == obj3["DeviceID"].ToString())
-                                    return obj4["PnPDeviceID"].ToString();
+                                if (diskDrive["DeviceID"].ToString() == drive["DeviceID"].ToString())
+                                    return diskDrive["PnPDeviceID"].ToString();
                             }
                         }
                     }
@@ -967,7 +967,7 @@ namespace CAPViewInterface
             /// </summary>
             public PNPSearch()
             {
-                Exception mException = null;
+                Exception FirstError = null;
                 for (int i = 0; i < 3; i++)
                 {
                     try
@@ -977,14 +977,14 @@ namespace CAPViewInterface
                     }
                     catch (Exception X)
                     {
-                        if (mException == null)
-                            mException = X;
+                        if (FirstError == null)
+                            FirstError = X;
                         Thread.Sleep(2500);
                         continue;
                     }
                     return;
                 }
-                throw mException;
+                throw FirstError;
             }
         }
 
