@@ -60,8 +60,7 @@ namespace CAPViewInterface
 			}
 			// With head length 43 and the next '#' found 20 characters after iParam+1, the result
 			// is 63 characters taken from Start.
-			string returnValue = Path.Substring(Start, PathHead.Length + iSecondSlash);
-			return returnValue;
+			return Path.Substring(Start, PathHead.Length + iSecondSlash);
 		}
 
 		/// <summary>Gets the last known logical disk for the hardware device. Call Refresh to issue an active request.</summary>
@@ -131,13 +130,13 @@ namespace CAPViewInterface
 			}
 			else
 			{
-				StringBuilder busRelations = new StringBuilder(1024);
+				StringBuilder vetoName = new StringBuilder(1024);
 
 				Native.PNP_VETO_TYPE vetoResult;
-				int configureReturnCode = Native.CM_Request_Device_Eject(InstanceHandle, out vetoResult, busRelations, busRelations.Capacity, 0);
+				int configureReturnCode = Native.CM_Request_Device_Eject(InstanceHandle, out vetoResult, vetoName, vetoName.Capacity, 0);
 				if(configureReturnCode == CMException.CR_REMOVE_VETOED)
 				{
-					return Native.VetoToMessage(vetoResult, busRelations.ToString());
+					return Native.VetoToMessage(vetoResult, vetoName.ToString());
 				}
 
 				if(configureReturnCode != Native.CR_SUCCESS)
@@ -194,11 +193,7 @@ namespace CAPViewInterface
 		private static int GetInstanceHandleForEject(string PNPDeviceID)
 		{
 			Guid guid  = new Guid("53f56307-b6bf-11d0-94f2-00a0c91efb8b");
-			IntPtr hDevInfo;
-			{
-				IntPtr Enumerator = IntPtr.Zero;
-				hDevInfo = Native.SetupDiGetClassDevs(ref guid, 0, Enumerator, Native.DIGCF_PRESENT | Native.DIGCF_DEVICEINTERFACE);
-			}
+			IntPtr hDevInfo = Native.SetupDiGetClassDevs(ref guid, 0, IntPtr.Zero, Native.DIGCF_PRESENT | Native.DIGCF_DEVICEINTERFACE);
 			if(hDevInfo.ToInt32() == Native.INVALID_HANDLE_VALUE)
 			{
 				throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -450,7 +445,7 @@ namespace CAPViewInterface
 			{
 				// NoBuffering requires reads aligned to the sector size, which is why reads below
 				// use whole 512-byte sectors at sector offsets.
-				hRawVolume = Native.CreateFile(RawPath, FileAccess.Read, FileShare.ReadWrite, (IntPtr) 0, FileMode.Open , Native.EFileAttributes.Normal | Native.EFileAttributes.NoBuffering, (IntPtr) 0);
+				hRawVolume = Native.CreateFile(RawPath, FileAccess.Read, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open , Native.EFileAttributes.Normal | Native.EFileAttributes.NoBuffering, IntPtr.Zero);
 				if(hRawVolume.IsInvalid)
 				{
 					Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
@@ -502,7 +497,7 @@ namespace CAPViewInterface
 
 			int lpNewFilePointer;
 			// 15360 is 30 sectors of 512 bytes.
-			if(Native.SetFilePointer(hRawVolume, 15360, out lpNewFilePointer, Native.EMoveMethod.Begin) != (uint) 15360) //Sector 30
+			if(Native.SetFilePointer(hRawVolume, 15360, out lpNewFilePointer, Native.EMoveMethod.Begin) != 15360) //Sector 30
 			{
 				Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
 			}
@@ -597,23 +592,23 @@ namespace CAPViewInterface
 
 			SendMessage(Message);
 
-			XmlNode Message2 = WaitForResult(CommandID);
-			if(!(Message2 is XmlElement))
+			XmlNode ReturnMessage = WaitForResult(CommandID);
+			if(!(ReturnMessage is XmlElement))
 			{
 				throw new IOException(CAPViewInterface.Languages.Errors.ErrorInvalidFormatFromDevice);
 			}
-			XmlElement TypedMessage2 = Message2 as XmlElement;
+			XmlElement ReturnElement = ReturnMessage as XmlElement;
 
-			if(TypedMessage2.ChildNodes.Count < 1)
+			if(ReturnElement.ChildNodes.Count < 1)
 			{
 				throw new IOException(CAPViewInterface.Languages.Errors.ErrorInvalidFormatFromDevice);
 			}
-			if(!(TypedMessage2.ChildNodes[0] is XmlElement))
+			if(!(ReturnElement.ChildNodes[0] is XmlElement))
 			{
 				throw new IOException(CAPViewInterface.Languages.Errors.ErrorInvalidFormatFromDevice);
 			}
 
-			XmlElement ResponseElement = TypedMessage2.ChildNodes[0] as XmlElement;
+			XmlElement ResponseElement = ReturnElement.ChildNodes[0] as XmlElement;
 			if(ResponseElement.LocalName == "error")
 			{
 				XmlAttribute ErrAttr = ResponseElement.Attributes["message"];
@@ -626,7 +621,7 @@ namespace CAPViewInterface
 
 			}
 
-			return TypedMessage2;
+			return ReturnElement;
 		}
 
 		private XmlNode WaitForResult(int id)
@@ -702,15 +697,15 @@ namespace CAPViewInterface
 			{
 				throw new IOException(CAPViewInterface.Languages.Errors.ErrorInvalidFormatFromDevice);
 			}
-			XmlElement ReturnElemt = ReturnMessage as XmlElement;
-			XmlNodeList Successes = ReturnElemt.GetElementsByTagName("success");
+			XmlElement ReturnElement = ReturnMessage as XmlElement;
+			XmlNodeList Successes = ReturnElement.GetElementsByTagName("success");
 			// A reply with neither success nor error is treated as success.
 			if(Successes.Count > 0)
 			{
 				return;
 			}
 
-			XmlNodeList Errors = ReturnElemt.GetElementsByTagName("error");
+			XmlNodeList Errors = ReturnElement.GetElementsByTagName("error");
 			if(Errors.Count > 0)
 			{
 				XmlAttribute ErrAttr = Errors[0].Attributes["message"];
