@@ -33,8 +33,7 @@ namespace CAPViewInterface
 		{
 			// Takes the first letter of each word, for example "Eastern Standard Time" gives
 			// "EST".
-			string Name = FullName;
-			string[] Words = Name.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] Words = FullName.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 			StringBuilder sb = new StringBuilder();
 			foreach(string s in Words)
 			{
@@ -66,8 +65,8 @@ namespace CAPViewInterface
 				End   = DstDelta.Start + new TimeSpan(1, 1, 0);
 			}
 
-			string StandardAbrr = GetAbbreviation(TimeZone.StandardName);
-			string DaylightAbbr = DaylightSavingsTimeValid ? GetAbbreviation(TimeZone.DaylightName) : StandardAbrr;
+			string StandardAbbr = GetAbbreviation(TimeZone.StandardName);
+			string DaylightAbbr = DaylightSavingsTimeValid ? GetAbbreviation(TimeZone.DaylightName) : StandardAbbr;
 
 			int StandardBias = (int) TimeZone.GetUtcOffset(Start).TotalSeconds;
 			int DaylightBias = (int) TimeZone.GetUtcOffset(End).TotalSeconds;
@@ -75,9 +74,9 @@ namespace CAPViewInterface
 			if(DaylightSavingsTimeValid)
 			{
 				// Biases are shown in hours, so -18000 s shows as -5 and +19800 s as 5.5.
-				return StandardAbrr + "/" + DaylightAbbr + " (" + StandardBias/3600.0 + "/" + DaylightBias/3600.0 + ")";
+				return StandardAbbr + "/" + DaylightAbbr + " (" + StandardBias/3600.0 + "/" + DaylightBias/3600.0 + ")";
 			}
-			return StandardAbrr + " (" + StandardBias/3600.0 + ")";
+			return StandardAbbr + " (" + StandardBias/3600.0 + ")";
 		}
 
 		public override string ToString()
