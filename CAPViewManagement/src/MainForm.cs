@@ -284,13 +284,9 @@ namespace CAPView_Management
                 {
                     c.Execute("<hide-cdrom/>");
                     c.Execute("<set-timezone>" + new CAPViewTimeZone(TimeZone.CurrentTimeZone) + "</set-timezone>");
-                    int BiasSeconds;
-                    {
-                        // Bias is local time minus UTC in seconds, positive east of UTC. For
-                        // example, UTC+2 gives roughly 7200 and UTC-5 roughly -18000.
-                        TimeSpan Sec = DateTime.Now - DateTime.UtcNow;
-                        BiasSeconds = (int)Sec.TotalSeconds;
-                    }
+                    // Bias is local time minus UTC in seconds, positive east of UTC. For
+                    // example, UTC+2 gives roughly 7200 and UTC-5 roughly -18000.
+                    int BiasSeconds = (int)(DateTime.Now - DateTime.UtcNow).TotalSeconds;
                     // The "o" format of a UTC time gives an ISO 8601 timestamp ending in Z.
                     c.Execute("<set-clock to=\"" + DateTime.UtcNow.ToString("o") + "\" utc-bias=\"" + BiasSeconds + "\" />");
                 }
@@ -432,11 +428,7 @@ namespace CAPView_Management
                             using (USBCommandManager c = Device.OpenChannel())
                             {
                                 c.Execute("<set-timezone>" + new CAPViewTimeZone(TimeZone.CurrentTimeZone).ToString(2) + "</set-timezone>");
-                                int BiasSeconds;
-                                {
-                                    TimeSpan Sec = DateTime.Now - DateTime.UtcNow;
-                                    BiasSeconds = (int)Sec.TotalSeconds;
-                                }
+                                int BiasSeconds = (int)(DateTime.Now - DateTime.UtcNow).TotalSeconds;
                                 c.Execute("<set-clock to=\"" + DateTime.UtcNow.ToString("o") + "\" utc-bias=\"" + BiasSeconds + "\" />");
                             }
                             Success++;
@@ -527,7 +519,7 @@ namespace CAPView_Management
             {
                 int Success = 0;
                 int Failed = 0;
-                string FirstError = null;
+                string LastError = null;
                 lock (Devices)
                 {
                     foreach (CAPViewDevice Device in Devices)
@@ -542,7 +534,7 @@ namespace CAPView_Management
                             Failed++;
                             // This holds the message of the latest failure. It is shown only when
                             // exactly one device failed, so it is then the only message.
-                            FirstError = E.Message;
+                            LastError = E.Message;
                         }
                     }
                 }
@@ -561,7 +553,7 @@ namespace CAPView_Management
                 }
                 else if (Failed == 1)
                 {
-                    ShowBalloonTip(8000, Language.Safe_Removal, Language.SafelyRemoveSingleFailure + " " + FirstError, ToolTipIcon.Error);
+                    ShowBalloonTip(8000, Language.Safe_Removal, Language.SafelyRemoveSingleFailure + " " + LastError, ToolTipIcon.Error);
                 }
                 else if (Failed > 0)
                 {
